@@ -1,12 +1,14 @@
 // Stand-in for the Unity engine, which can't be had here: only the members that AndroidPatcher and the
 // example call, behaving as Unity does where the script depends on it. The Android classes answer from the
-// device stand-in (AndroidDevice.cs).
+// device stand-in (AndroidDevice.cs); a void CallStatic runs the game's Java plugin in a real JVM.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 
 namespace UnityEngine {
     public class Object {
@@ -159,8 +161,36 @@ namespace UnityEngine {
             return Get<T>(fieldName);
         }
 
+        // the Java plugins and the bridge that calls them (stubs/AndroidJavaBridge.java)
+        public static string classPath = Path.Combine(AppContext.BaseDirectory, "plugins.jar") + ":/usr/share/java/commons-compress.jar";
+
+        // runs the static method in a JVM; returns when it returns, while its callbacks to the proxies among args
+        // go on arriving on another thread
         public void CallStatic(string methodName, params object[] args) {
-            throw new NotSupportedException(className + "." + methodName);
+            ProcessStartInfo start = new ProcessStartInfo("java") { RedirectStandardOutput = true };
+            foreach(string word in new[] { "-cp", classPath, "AndroidJavaBridge", className, methodName })
+                start.ArgumentList.Add(word);
+            foreach(object arg in args)
+                start.ArgumentList.Add(arg is AndroidJavaProxy ? ((AndroidJavaProxy)arg).javaInterface : arg.ToString());
+            Process java = Process.Start(start);
+            string result = null;
+            ManualResetEventSlim returned = new ManualResetEventSlim();
+            new Thread(() => {
+                string line;
+                while((line = java.StandardOutput.ReadLine()) != null) {
+                    string[] words = line.Split('\t');
+                    if(words[0] == "return" || words[0] == "throw") {
+                        result = line;
+                        returned.Set();
+                    }
+                    else
+                        ((AndroidJavaProxy)args[int.Parse(words[0])]).Invoke(words[1], words[2..]);
+                }
+                returned.Set();
+            }).Start();
+            returned.Wait();
+            if(result != "return")
+                throw new Exception(className + "." + methodName + ": " + (result ?? "no answer from java"));
         }
     }
 
@@ -169,6 +199,17 @@ namespace UnityEngine {
 
         public AndroidJavaProxy(string javaInterface) {
             this.javaInterface = javaInterface;
+        }
+
+        // as Unity does: calls this proxy's own method of that name, whatever its access, with the arguments
+        // converted to its parameter types
+        internal void Invoke(string methodName, string[] args) {
+            MethodInfo method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            ParameterInfo[] parameters = method.GetParameters();
+            object[] values = new object[parameters.Length];
+            for(int i = 0; i < values.Length; i++)
+                values[i] = Convert.ChangeType(args[i], parameters[i].ParameterType, CultureInfo.InvariantCulture);
+            method.Invoke(this, values);
         }
     }
 }
