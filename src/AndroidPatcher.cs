@@ -553,7 +553,10 @@ public class AndroidPatcher:MonoBehaviour {
 
     private IEnumerator ComputeChecksum(string path, System.Action<string> cb) {
         string checksum = null;
-        new Thread(new ThreadStart(() => { checksum = ComputeChecksum(path); })).Start();
+        new Thread(new ThreadStart(() => {
+            try { checksum = ComputeChecksum(path); }
+            catch(System.Exception e) { this.LogE(e); checksum = string.Empty; }
+        })).Start();
         while(checksum == null) {
             if(totalBytes != 0)
                 progress = (float)doneBytes / totalBytes;

@@ -77,6 +77,8 @@ public class DownloadTests {
         Assert.DoesNotContain("v1.0.obb", phone.requested);
 
         File.Delete(phone.VersionFile);
+        using(File.Open(phone.Obb(1), FileMode.Open, FileAccess.Read, FileShare.None))    // the obb can't be read
+            Assert.Equal("err_checksum", phone.Run().error);
         File.WriteAllBytes(phone.Obb(1), Phone.Bytes(100000, 2));    // differs from the CDN's
         patcher = phone.Run();
         Assert.True(patcher.isDone);
