@@ -191,7 +191,6 @@ public class AndroidPatcher:MonoBehaviour {
         }
         else {
             string obbFilePath = expansionFilePath + "/" + GetObbFileName();
-            string obbFileTempPath = Application.persistentDataPath + "/" + GetObbFileName();
             if(File.Exists(obbFilePath)) {
                 LogD("no version file BUT obb file exists -> compute checksum");
                 message = "computing_checksum";
@@ -376,12 +375,9 @@ public class AndroidPatcher:MonoBehaviour {
             // patch
             message = "patching";
             string dstChecksum = null;
-            string srcPath = null;
-            string srcTempPath = null;
-            string dstPath = null;
-            srcPath = patchPath + "/" + srcFileName;
-            srcTempPath = patchTempPath + "/" + srcFileName;
-            dstPath = patchPath + "/" + dstv + ".obb";
+            string srcPath = patchPath + "/" + srcFileName;
+            string srcTempPath = patchTempPath + "/" + srcFileName;
+            string dstPath = patchPath + "/" + dstv + ".obb";
             LogD(string.Format("patch start: {0} -> {1} ({2})", srcPath, dstPath, downloadPath));
             using(AndroidJavaClass jc = new AndroidJavaClass("com.fennofen.dungeonlink.DungeonLinkUtils")) {
                 jc.CallStatic("patch", srcPath, dstPath, downloadPath, new OnPatchListener(this, c => { dstChecksum = c; }));
@@ -681,7 +677,7 @@ public class AndroidPatcher:MonoBehaviour {
                 byte[] buffer = new byte[16384];
                 int remain = length;
                 while(remain > 0) {
-                    int read = bs.Read(buffer, 0, Mathf.Min(remain, 16384));
+                    int read = bs.Read(buffer, 0, Mathf.Min(remain, buffer.Length));
                     if(read <= 0)
                         throw new System.Exception("Connection closed");
                     remain -= read;
