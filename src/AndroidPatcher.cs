@@ -100,9 +100,9 @@ public class AndroidPatcher:MonoBehaviour {
             }
         }
         // get api level
-        using(AndroidJavaClass ejc = new AndroidJavaClass("android.os.Build$VERSION")) {
-            apiLevel = ejc.GetStatic<int>("SDK_INT");
-            android_version = ejc.GetStatic<string>("RELEASE");
+        using(AndroidJavaClass vjc = new AndroidJavaClass("android.os.Build$VERSION")) {
+            apiLevel = vjc.GetStatic<int>("SDK_INT");
+            android_version = vjc.GetStatic<string>("RELEASE");
             LogD(string.Format("apiLevel : {0}", apiLevel));
         }
 
@@ -435,7 +435,7 @@ public class AndroidPatcher:MonoBehaviour {
         string content = File.ReadAllText(downloadPath);
         string[] lines = content.Split('\n');
         Dictionary<string, Dictionary<string, int>> patches = new Dictionary<string, Dictionary<string, int>>();
-        int lastestVersionSize = 0;
+        int latestVersionSize = 0;
         string oldv = "v" + oldVersionName;
         string newv = "v" + versionName;
         foreach(var line in lines) {
@@ -455,13 +455,13 @@ public class AndroidPatcher:MonoBehaviour {
             }
             else if(filename.EndsWith(".obb")) {
                 if(filename.StartsWith(newv)) {
-                    lastestVersionSize = size;
+                    latestVersionSize = size;
                 }
             }
         }
 
-        string oldObbFilePath = Application.persistentDataPath + "/" + GetObbFileName(oldVersionCode);
-        string oldRealObbFilePath = expansionFilePath + "/" + GetObbFileName(oldVersionCode);
+        string oldObbFileTempPath = Application.persistentDataPath + "/" + GetObbFileName(oldVersionCode);
+        string oldObbFileRealPath = expansionFilePath + "/" + GetObbFileName(oldVersionCode);
         if(patches.ContainsKey(oldv)) {
             var p = patches[oldv];
             List<string> path = new List<string>();
@@ -487,12 +487,12 @@ public class AndroidPatcher:MonoBehaviour {
                     patchFileNames[i] = path[i] + "_" + path[i + 1] + ".patch";
                     LogD(string.Format("patch path[{0}]: {1} ({2} bytes)", i, patchFileNames[i], size));
                 }
-                LogD(string.Format("total patch size: {0} \t lastest version size: {1} \t {2:0.##}%", totalSize, lastestVersionSize, lastestVersionSize > 0 ? (float)totalSize / lastestVersionSize * 100 : -1));
+                LogD(string.Format("total patch size: {0} \t lastest version size: {1} \t {2:0.##}%", totalSize, latestVersionSize, latestVersionSize > 0 ? (float)totalSize / latestVersionSize * 100 : -1));
 
                 if(path.Count > 2) {    // too many patch files -> should be downloaded
                     LogD("too many steps to patch -> download");
-                    if(File.Exists(oldObbFilePath)) File.Delete(oldObbFilePath);
-                    if(File.Exists(oldRealObbFilePath)) File.Delete(oldRealObbFilePath);
+                    if(File.Exists(oldObbFileTempPath)) File.Delete(oldObbFileTempPath);
+                    if(File.Exists(oldObbFileRealPath)) File.Delete(oldObbFileRealPath);
                     cb(null);
                     if(ga != null)      ga.LogEvent(new EventHitBuilder().SetEventCategory("Android Update").SetEventAction("Max Patch Steps Exceeded")
                         .SetEventLabel(oldv + "_" + newv).SetEventValue(path.Count));
@@ -502,8 +502,8 @@ public class AndroidPatcher:MonoBehaviour {
             }
             else {
                 LogD("no patch path found: " + oldv + " -> " + newv);
-                if(File.Exists(oldObbFilePath)) File.Delete(oldObbFilePath);
-                if(File.Exists(oldRealObbFilePath)) File.Delete(oldRealObbFilePath);
+                if(File.Exists(oldObbFileTempPath)) File.Delete(oldObbFileTempPath);
+                if(File.Exists(oldObbFileRealPath)) File.Delete(oldObbFileRealPath);
                 cb(null);
                 if(ga != null)      ga.LogEvent(new EventHitBuilder().SetEventCategory("Android Update").SetEventAction("No Patch Path Found").SetEventLabel(versionName));
                 yield break;
@@ -511,8 +511,8 @@ public class AndroidPatcher:MonoBehaviour {
         }
         else {
             LogD("cannot found old version(" + oldv + ") in patch index");
-            if(File.Exists(oldObbFilePath)) File.Delete(oldObbFilePath);
-            if(File.Exists(oldRealObbFilePath)) File.Delete(oldRealObbFilePath);
+            if(File.Exists(oldObbFileTempPath)) File.Delete(oldObbFileTempPath);
+            if(File.Exists(oldObbFileRealPath)) File.Delete(oldObbFileRealPath);
             cb(null);
             if(ga != null)      ga.LogEvent(new EventHitBuilder().SetEventCategory("Android Update").SetEventAction("Cannot Found In Index").SetEventLabel(oldVersionName));
             yield break;
