@@ -261,7 +261,7 @@ public class AndroidPatcher:MonoBehaviour {
         string url = cdnAddr + "v" + name + ".obb";
         string ret = null;
         var t0 = Time.realtimeSinceStartup;
-        new Thread(new ThreadStart(() => { ret = DownloadThread(url, obbFilePath, obbFileTempPath); })).Start();
+        new Thread(() => { ret = DownloadThread(url, obbFilePath, obbFileTempPath); }).Start();
         while(ret == null) {
             if(totalBytes != 0)
                 progress = (float)doneBytes / totalBytes;
@@ -350,7 +350,7 @@ public class AndroidPatcher:MonoBehaviour {
             string url = cdnAddr + patchFileNames[pi];
             string ret = null;
             var t0 = Time.realtimeSinceStartup;
-            new Thread(new ThreadStart(() => { ret = DownloadThread(url, downloadPath); })).Start();
+            new Thread(() => { ret = DownloadThread(url, downloadPath); }).Start();
             while(ret == null) {
                 if(totalBytes != 0)
                     progress = (float)doneBytes / totalBytes;
@@ -421,7 +421,7 @@ public class AndroidPatcher:MonoBehaviour {
         string downloadPath = expansionFilePath + "/patch.idx";
         string url = cdnAddr + "patch.idx";
         string ret = null;
-        new Thread(new ThreadStart(() => { ret = DownloadThread(url, downloadPath, null, false); })).Start();
+        new Thread(() => { ret = DownloadThread(url, downloadPath, null, false); }).Start();
         while(ret == null)
             yield return null;
         if(ret != string.Empty) {
@@ -549,10 +549,10 @@ public class AndroidPatcher:MonoBehaviour {
 
     private IEnumerator ComputeChecksum(string path, System.Action<string> cb) {
         string checksum = null;
-        new Thread(new ThreadStart(() => {
+        new Thread(() => {
             try { checksum = ComputeChecksum(path); }
             catch(System.Exception e) { this.LogE(e); checksum = string.Empty; }
-        })).Start();
+        }).Start();
         while(checksum == null) {
             if(totalBytes != 0)
                 progress = (float)doneBytes / totalBytes;
@@ -590,7 +590,7 @@ public class AndroidPatcher:MonoBehaviour {
         string checksumFilePath = expansionFilePath + "/" + checksumFileName;
         string checksumUrl = cdnAddr + checksumFileName;
         string ret = null;
-        new Thread(new ThreadStart(() => { ret = DownloadThread(checksumUrl, checksumFilePath, null, false); })).Start();
+        new Thread(() => { ret = DownloadThread(checksumUrl, checksumFilePath, null, false); }).Start();
         while(ret == null)
             yield return null;
         cb(ret == string.Empty ? File.ReadAllText(checksumFilePath) : null);
